@@ -154,6 +154,10 @@ namespace BassMixer
         private void btNext_Click(object sender, EventArgs e)
         {
             Stream stream = GetCurrentStream();
+            if (stream == null)
+                return;
+            BassMix.BASS_Mixer_ChannelRemove(stream.ID);
+            HandleNextSong();
         }
 
         /// <summary>

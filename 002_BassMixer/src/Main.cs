@@ -110,7 +110,7 @@ namespace BassMixer
                 // The mixer only decodes; WasApiCallback pulls its data. NONSTOP keeps it
                 // producing silence between files, so the output never runs dry while the next
                 // file is being queued.
-                _mixer = BassMix.BASS_Mixer_StreamCreate(44100, 2, BASSFlag.BASS_MIXER_NONSTOP | BASSFlag.BASS_STREAM_DECODE);
+                _mixer = BassMix.BASS_Mixer_StreamCreate(44100, 2, BASSFlag.BASS_SAMPLE_FLOAT | BASSFlag.BASS_MIXER_NONSTOP | BASSFlag.BASS_STREAM_DECODE);
 
                 // Kept in a field so the delegate passed to native code is not collected while the
                 // sync is still set.
@@ -149,6 +149,10 @@ namespace BassMixer
         private void btNext_Click(object sender, EventArgs e)
         {
             var str = GetCurrentStream();
+            if (str == null)
+                return;
+            BassMix.BASS_Mixer_ChannelRemove(str.ID);
+            HandleNextSong();
         }
 
         // Aktueller Song zu Ende, naechsten Song aktivieren
