@@ -110,9 +110,11 @@ namespace BassMixer
         {
             BASSWASAPIInit deviceInit = BASSWASAPIInit.BASS_WASAPI_EXCLUSIVE | BASSWASAPIInit.BASS_WASAPI_AUTOFORMAT;
 
-            if (comboBoxDevices.SelectedItem == null)
+            if (comboBoxDevices.SelectedItem == null || !Directory.Exists(tbMusicDir.Text))
                 return;
 
+            // A device left open by an earlier Start is freed, or it could not be opened again.
+            BassWasapi.BASS_WASAPI_Free();
             // 88200 Hz and 5 channels match the mixer created below.
             bool wasadInit = BassWasapi.BASS_WASAPI_Init((comboBoxDevices.SelectedItem as Item).deviceNum, 88200, 5, deviceInit, 0f, 0f, _wasapiProc, IntPtr.Zero);
             if (wasadInit)
@@ -130,7 +132,10 @@ namespace BassMixer
                 bool playing = BassWasapi.BASS_WASAPI_Start();
             }
             else
+            {
                 MessageBox.Show(this, "Bass_Init error!");
+                return;
+            }
 
             // Starts at -1 so the increment in HandleNextSong selects the first file.
             songIndex = -1;
@@ -187,6 +192,7 @@ namespace BassMixer
             else
             {
                 Console.WriteLine("Error: {0}", Enum.GetName(typeof(BASSError), Bass.BASS_ErrorGetCode()));
+                HandleNextSong();
             }
         }
 
@@ -320,7 +326,8 @@ namespace BassMixer
             // 100 seconds, shown as "Pos 1:40".
             int seconds = 100;
  
-            BassMix.BASS_Mixer_ChannelSetPosition(stream.ID, Bass.BASS_ChannelSeconds2Bytes(stream.ID, seconds));
+            if (BassMix.BASS_Mixer_ChannelSetPosition(stream.ID, Bass.BASS_ChannelSeconds2Bytes(stream.ID, seconds)))
+                SetSyncProc(stream.ID, seconds);
         }
     }
 

@@ -99,6 +99,11 @@ namespace BassMixer
         private void btStart_Click(object sender, EventArgs e)
         {
             var wasApiInitFlags = BASSWASAPIInit.BASS_WASAPI_EXCLUSIVE | BASSWASAPIInit.BASS_WASAPI_AUTOFORMAT;
+            if (comboBoxDevices.SelectedItem == null || !System.IO.Directory.Exists(tbMusicDir.Text))
+                return;
+
+            // A device left open by an earlier Start is freed, or it could not be opened again.
+            BassWasapi.BASS_WASAPI_Free();
             var wasApiInitialized = BassWasapi.BASS_WASAPI_Init((comboBoxDevices.SelectedItem as Item).deviceNum, 44100, 2, wasApiInitFlags, 0f, 0f, _wasapiProc, IntPtr.Zero);
 
             if (wasApiInitialized)
@@ -124,12 +129,15 @@ namespace BassMixer
             }
 
             else
+            {
                 MessageBox.Show(this, "Bass_Init error!");
+                return;
+            }
             // Starts at -1 because HandleNextSong increments before use, so the first file played
             // is index 0.
             songIndex = -1;
             // Every file is taken, whatever its type; a file that cannot be opened gives a stream
-            // ID of 0 and only logs an error.
+            // ID of 0, logs an error and is passed over.
             songs = System.IO.Directory.GetFiles(tbMusicDir.Text, "*.*");
             HandleNextSong();
             if (!BassWasapi.BASS_WASAPI_IsStarted())
@@ -188,6 +196,7 @@ namespace BassMixer
             else
             {
                 AddText($"Error: {Enum.GetName(typeof(BASSError), Bass.BASS_ErrorGetCode())}");
+                HandleNextSong();
             }
         }
 
@@ -225,13 +234,19 @@ namespace BassMixer
 
         void AddText(string text)
         {
+            // Lines from the mixer's thread are handed to the UI thread, which owns the text box.
+            if (textBoxStatus.InvokeRequired)
+            {
+                textBoxStatus.BeginInvoke(new Action<string>(AddText), text);
+                return;
+            }
             text += Environment.NewLine;
             textBoxStatus.AppendText(text);
         }
 
         /// <summary>
-        /// Called from the mixer's thread, not the UI thread, and from there it updates the status
-        /// text box.
+        /// Called from the mixer's thread, not the UI thread; AddText hands its lines on to the UI
+        /// thread.
         /// </summary>
         void PlaybackEndProc(int handle, int stream, int data, IntPtr userData)
         {

@@ -39,7 +39,8 @@ namespace Un4seen.Bass
         BASS_ERROR_HANDLE,
         BASS_ERROR_POSITION,
         BASS_ERROR_FORMAT,
-        BASS_ERROR_DEVICE
+        BASS_ERROR_DEVICE,
+        BASS_ERROR_ALREADY
     }
 
     public enum BASSMode

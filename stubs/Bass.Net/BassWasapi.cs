@@ -59,10 +59,12 @@ namespace Un4seen.BassWasapi
             BASS_WASAPI_DEVICEINFO[] devices = BASS_WASAPI_GetDeviceInfos();
             if (device < 0 || device >= devices.Length || devices[device].IsInput)
                 return Un4seen.Bass.Bass.Error(BASSError.BASS_ERROR_DEVICE);
-            BASS_WASAPI_Free();
             string file = Environment.GetEnvironmentVariable("BASSWASAPI_WAV");
             lock (gate)
             {
+                // An open device is opened again only after BASS_WASAPI_Free.
+                if (deviceProc != null)
+                    return Un4seen.Bass.Bass.Error(BASSError.BASS_ERROR_ALREADY);
                 deviceFreq = freq;
                 deviceChans = chans;
                 deviceProc = proc;

@@ -41,6 +41,8 @@ namespace BassMixer.Tests
             played = folder + ".wav";
             Environment.SetEnvironmentVariable("BASSWASAPI_WAV", played);
             Console.SetOut(TextWriter.Synchronized(console));
+            // A control touched from a thread other than its own throws, so no test misses it.
+            Control.CheckForIllegalCrossThreadCalls = true;
         }
 
         public void Dispose()
@@ -81,21 +83,51 @@ namespace BassMixer.Tests
         }
 
         [Fact]
-        public void Start001WithNoDeviceChosenDoesNothing()
+        public void StartWithNoDeviceOrNoFolderChosenDoesNothing()
         {
             Write("one.wav", 44100, 1, new float[4410]);
-            Open(new Main001());
-            Click("btStart");
-            Assert.False(BassWasapi.BASS_WASAPI_IsStarted());
-            Assert.Equal("", Log());
+            foreach (Form main in new Form[] { new Main001(), new Main002() })
+            {
+                Open(main);
+                Click("btStart");
+                form.Controls["tbMusicDir"].Text = "";
+                ((ComboBox)form.Controls["comboBoxDevices"]).SelectedIndex = 1;
+                Click("btStart");
+                Assert.False(BassWasapi.BASS_WASAPI_IsStarted());
+                Assert.Equal("", Log());
+                form.Close();
+            }
         }
 
         [Fact]
-        public void Start001LogsAFileThatIsNotWav()
+        public void StartLogsAFileThatIsNotWavAndGoesOnWithTheNext()
         {
-            File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a sound");
-            Start(new Main001());
-            Assert.Contains("Error: BASS_ERROR_FILEFORM", Log());
+            Write("one.wav", 44100, 1, new float[4410]);
+            Write("two.wav", 44100, 1, new float[4410]);
+            // The file that the folder lists first, and the programs queue first, cannot be read.
+            File.WriteAllText(Directory.GetFiles(folder, "*.*")[0], "not a sound");
+            foreach (Form main in new Form[] { new Main001(), new Main002() })
+            {
+                Start(main);
+                Assert.Contains("Error: BASS_ERROR_FILEFORM", Log());
+                Assert.Single(Regex.Matches(Log(), "added to Mixer"));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void StartAfterStopPlaysTheFolderAgain()
+        {
+            Write("one.wav", 44100, 1, new float[3 * 44100]);
+            foreach (Form main in new Form[] { new Main001(), new Main002() })
+            {
+                Start(main);
+                Click("btStop");
+                Click("btStart");
+                Assert.True(BassWasapi.BASS_WASAPI_IsStarted());
+                Assert.Equal(2, Regex.Matches(Log(), "added to Mixer").Count);
+                form.Close();
+            }
         }
 
         [Fact]
@@ -146,12 +178,13 @@ namespace BassMixer.Tests
         }
 
         [Fact]
-        public void Pos140MovesThePlayingFileTo100s()
+        public void Pos140MovesThePlayingFileTo100sAndReArmsItsEndSync()
         {
-            Write("one.wav", 8000, 1, new float[110 * 8000], 16);
+            Write("one.wav", 8000, 1, new float[101 * 8000], 16);
             Start(new Main001());
             Click("buttonPos140");
             Assert.InRange(Position(), 100, 100.5);
+            Assert.True(WaitFor(() => Log().Contains("Playback ended"), 2));
         }
 
         [Fact]
@@ -226,9 +259,26 @@ namespace BassMixer.Tests
             Click("btStart");
         }
 
+        /// <summary>
+        /// A message box would wait for a user: a timer closes it, and the test fails on it.
+        /// </summary>
         void Click(string button)
         {
-            ((Button)form.Controls[button]).PerformClick();
+            string shown = null;
+            using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 500 })
+            {
+                closer.Tick += (sender, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(open => open.Modal).ToArray())
+                    {
+                        shown = box.GetType().Name;
+                        box.Close();
+                    }
+                };
+                closer.Start();
+                ((Button)form.Controls[button]).PerformClick();
+            }
+            Assert.Null(shown);
         }
 
         ComboBox.ObjectCollection Devices()
