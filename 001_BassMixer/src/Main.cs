@@ -116,8 +116,8 @@ namespace BassMixer
             // A device left open by an earlier Start is freed, or it could not be opened again.
             BassWasapi.BASS_WASAPI_Free();
             // 88200 Hz and 5 channels match the mixer created below.
-            bool wasadInit = BassWasapi.BASS_WASAPI_Init((comboBoxDevices.SelectedItem as Item).deviceNum, 88200, 5, deviceInit, 0f, 0f, _wasapiProc, IntPtr.Zero);
-            if (wasadInit)
+            bool wasApiInitialized = BassWasapi.BASS_WASAPI_Init((comboBoxDevices.SelectedItem as Item).deviceNum, 88200, 5, deviceInit, 0f, 0f, _wasapiProc, IntPtr.Zero);
+            if (wasApiInitialized)
             {
                 // Two slots; GetNextStream alternates CurrentStreamIndex between them.
                 for (int i = 0; i < 2; i++) Streams.Add(null);
@@ -212,8 +212,8 @@ namespace BassMixer
             // Mixer bytes, not stream bytes, because syncPos is a mixer position.
             long bytes2Add = Bass.BASS_ChannelSeconds2Bytes(_mixer, streamTime - timePos);
             long syncPos = mixerPos + bytes2Add;
-            BASS_CHANNELINFO inf = Bass.BASS_ChannelGetInfo(stream);
-            BASS_CHANNELINFO inf2 = Bass.BASS_ChannelGetInfo(_mixer);
+            BASS_CHANNELINFO streamInfo = Bass.BASS_ChannelGetInfo(stream);
+            BASS_CHANNELINFO mixerInfo = Bass.BASS_ChannelGetInfo(_mixer);
             Console.WriteLine 
                 (   "Streamlen: {0} StreamTime: {1} MixerPos: {2} StreamBytes: {3} SyncPos: {4}"
                 ,   streamLen 
@@ -222,8 +222,8 @@ namespace BassMixer
                 ,   bytes2Add
                 ,   syncPos
                 ); 
-            Console.WriteLine("Stream: Channels: {0} Rate: {1} Flags: {2}", inf.chans, inf.freq, inf.flags);
-            Console.WriteLine("Mixer:  Channels: {0} Rate: {1} Flags: {2}", inf2.chans, inf2.freq, inf2.flags);
+            Console.WriteLine("Stream: Channels: {0} Rate: {1} Flags: {2}", streamInfo.chans, streamInfo.freq, streamInfo.flags);
+            Console.WriteLine("Mixer:  Channels: {0} Rate: {1} Flags: {2}", mixerInfo.chans, mixerInfo.freq, mixerInfo.flags);
             // Create syncHandle on the remaining length of the stream
             if (_syncProc != 0)
             {

@@ -156,10 +156,10 @@ namespace BassMixer
 
         private void btNext_Click(object sender, EventArgs e)
         {
-            var str = GetCurrentStream();
-            if (str == null)
+            var stream = GetCurrentStream();
+            if (stream == null)
                 return;
-            BassMix.BASS_Mixer_ChannelRemove(str.ID);
+            BassMix.BASS_Mixer_ChannelRemove(stream.ID);
             HandleNextSong();
         }
 
@@ -211,12 +211,12 @@ namespace BassMixer
             var length = Bass.BASS_ChannelGetLength(stream); // length in bytes
             var time = Bass.BASS_ChannelBytes2Seconds(stream, length); // the total time length
             var mixerPlaybackPos = Bass.BASS_ChannelGetPosition(_mixer, BASSMode.BASS_POS_DECODE); // decoding position in bytes
-            var streamBytesInSeconds = Bass.BASS_ChannelSeconds2Bytes(_mixer, time - timePos); // timePos seconds before end
-            var syncpos = mixerPlaybackPos + streamBytesInSeconds;
+            var bytes2Add = Bass.BASS_ChannelSeconds2Bytes(_mixer, time - timePos); // timePos seconds before end
+            var syncpos = mixerPlaybackPos + bytes2Add;
             var streamInfo = Bass.BASS_ChannelGetInfo(stream);
             var mixerInfo = Bass.BASS_ChannelGetInfo(_mixer);
 
-            AddText($"Streamlen: {length} StreamTime: {time} MixerPos: {mixerPlaybackPos} StreamBytes: {streamBytesInSeconds} SyncPos: {syncpos}");
+            AddText($"Streamlen: {length} StreamTime: {time} MixerPos: {mixerPlaybackPos} StreamBytes: {bytes2Add} SyncPos: {syncpos}");
             AddText($"Stream: Channels: {streamInfo.chans} Rate: {streamInfo.freq} Flags: {streamInfo.flags}");
             AddText($"Mixer:  Channels: {mixerInfo.chans} Rate: {mixerInfo.freq} Flags: {mixerInfo.flags}");
 
@@ -260,10 +260,10 @@ namespace BassMixer
 
         private void _timer_Tick(object sender, EventArgs e)
         {
-            var str   = GetCurrentStream();
-            if (str == null)
+            var stream = GetCurrentStream();
+            if (stream == null)
                 return;
-            var level = Bass.BASS_ChannelGetLevel(str.ID);
+            var level = Bass.BASS_ChannelGetLevel(stream.ID);
 
 
             // The level packs the left channel into the low 16 bits and the right into the high 16
