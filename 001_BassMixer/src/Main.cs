@@ -126,10 +126,10 @@ namespace BassMixer
                 // lets WasApiCallback pull the data instead of BASS playing it.
                 _mixer = BassMix.BASS_Mixer_StreamCreate(88200, 5, BASSFlag.BASS_SAMPLE_FLOAT | BASSFlag.BASS_MIXER_NONSTOP | BASSFlag.BASS_STREAM_DECODE);
                 PlaybackEndProcDelegate = PlaybackEndProc;
-                int bassFlac = Bass.BASS_PluginLoad("bassflac.dll");
+                Bass.BASS_PluginLoad("bassflac.dll");
 
                 BassWasapi.BASS_WASAPI_SetVolume(BASSWASAPIVolume.BASS_WASAPI_CURVE_DB, 1f);
-                bool playing = BassWasapi.BASS_WASAPI_Start();
+                BassWasapi.BASS_WASAPI_Start();
             }
             else
             {
@@ -302,8 +302,7 @@ namespace BassMixer
             long streamLen = Bass.BASS_ChannelGetLength(stream.ID);
             double streamTime = Bass.BASS_ChannelBytes2Seconds(stream.ID, streamLen);
 
-            long posInBytes = 0;
-            posInBytes = BassMix.BASS_Mixer_ChannelGetPosition(stream.ID);
+            long posInBytes = BassMix.BASS_Mixer_ChannelGetPosition(stream.ID);
             double posInSeconds = Bass.BASS_ChannelBytes2Seconds(stream.ID, posInBytes);
             float secondsToSkip = 15;
 

@@ -121,11 +121,11 @@ namespace BassMixer
                 // sync is still set.
                 PlaybackEndProcDelegate = new SYNCPROC(PlaybackEndProc);
 
-                var plugin = Bass.BASS_PluginLoad("bassflac.dll");
+                Bass.BASS_PluginLoad("bassflac.dll");
 
                 // Start the WASAPI device
                 BassWasapi.BASS_WASAPI_SetVolume(BASSWASAPIVolume.BASS_WASAPI_CURVE_DB, 1.0f);
-                var res = BassWasapi.BASS_WASAPI_Start();
+                BassWasapi.BASS_WASAPI_Start();
             }
 
             else
@@ -296,7 +296,7 @@ namespace BassMixer
             Stream currentStream = GetCurrentStream();
             Stream newStream    = new Stream(songs[songIndex]);
 
-            if((currentStream == null))
+            if (currentStream == null)
                 return newStream;
 
             // The condition is true unless the ID is 0 and the stream is stopped, so in practice
