@@ -278,7 +278,7 @@ namespace BassMixer
                 return nextStream;
             }
 
-            if (currentStream.ID != 0 || Bass.BASS_ChannelIsActive(currentStream.ID) != 0)
+            if (currentStream.ID != 0 || Bass.BASS_ChannelIsActive(currentStream.ID) != BASSActive.BASS_ACTIVE_STOPPED)
             {
                 this.CurrentStreamIndex++;
 
